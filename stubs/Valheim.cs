@@ -315,20 +315,25 @@ public class Minimap : MonoBehaviour
     public static bool IsOpen() => instance != null && instance.m_largeMapOpen;
 }
 
-public class InventoryGui : MonoBehaviour
+/// <summary>A game panel; while it is shown, the plugin's hotkey is refused.</summary>
+public abstract class GamePanel<T> : MonoBehaviour where T : GamePanel<T>
 {
-    public static InventoryGui instance;
+    public static T instance;
+    public bool m_visible;
+
+    private void Awake() => instance = (T)this;
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}
+
+public class InventoryGui : GamePanel<InventoryGui>
+{
     public RectTransform m_inventoryRoot;
     public RectTransform m_crafting;
     public Button m_tabCraft;
     public Button m_tabUpgrade;
     public TMP_Text m_craftingStationName;
     public Toggle m_pvp;
-    public bool m_visible;
-
-    private void Awake() => instance = this;
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
 public class UITooltip : MonoBehaviour
@@ -338,34 +343,16 @@ public class UITooltip : MonoBehaviour
     public string m_topic = string.Empty;
 }
 
-public class Console : MonoBehaviour
+public class Console : GamePanel<Console>
 {
-    public static Console instance;
-    public bool m_visible;
-
-    private void Awake() => instance = this;
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
-public class TextInput : MonoBehaviour
+public class TextInput : GamePanel<TextInput>
 {
-    public static TextInput instance;
-    public bool m_visible;
-
-    private void Awake() => instance = this;
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
-public class StoreGui : MonoBehaviour
+public class StoreGui : GamePanel<StoreGui>
 {
-    public static StoreGui instance;
-    public bool m_visible;
-
-    private void Awake() => instance = this;
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
 public class Chat : MonoBehaviour
@@ -378,15 +365,8 @@ public class Chat : MonoBehaviour
     public bool HasFocus() => m_focused;
 }
 
-public class Menu : MonoBehaviour
+public class Menu : GamePanel<Menu>
 {
-    public static Menu instance;
-    public bool m_visible;
-
-    private void Awake() => instance = this;
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
-
     // The game opens its menu when Escape goes down, after the behaviours' Update.
     private void LateUpdate()
     {
