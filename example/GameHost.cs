@@ -17,10 +17,12 @@ namespace WayfarerRecall.Example
 {
     public sealed class GameHost
     {
-        public const long PlayerId = 1234567890L;
-        public const long WorldUid = 987654321L;
+        private const long PlayerId = 1234567890L;
+        private const long WorldUid = 987654321L;
         private static readonly string[] HeldActions = { "Attack", "Block", "SecondaryAttack", "BuildMenu", "Remove" };
         private readonly List<Boat> _boats = new List<Boat>();
+        private PlayerProfile _profile;
+        private ZNet _net;
         private long _session = 1L;
         private uint _nextId;
 
@@ -37,8 +39,6 @@ namespace WayfarerRecall.Example
 
         public BaseUnityPlugin Plugin { get; }
         public Player LocalPlayer { get; private set; }
-        public PlayerProfile Profile { get; private set; }
-        public ZNet Net { get; private set; }
 
         /// <summary>The game closes: every object, the plugin among them, is destroyed.</summary>
         public void Quit() => Engine.Reset();
@@ -63,11 +63,11 @@ namespace WayfarerRecall.Example
                     case "open": SetPanel(a[1], true); break;
                     case "close": SetPanel(a[1], false); break;
                     case "me": LocalPlayer.transform.position = Point(a, 1); if (a.Length > 4) { LocalPlayer.transform.rotation = Quaternion.Euler(0f, Number(a[4]), 0f); } break;
-                    case "home": Profile.SetHomePoint(Point(a, 1)); break;
-                    case "spawn": Profile.SetCustomSpawnPoint(Point(a, 1)); break;
-                    case "death": Profile.SetDeathPoint(Point(a, 1)); break;
-                    case "join": Net.m_players.Add(new ZNet.PlayerInfo { m_name = a[1], m_characterID = NewId(), m_position = Point(a, 2), m_publicPosition = !(a.Length > 5 && a[5] == "hidden") }); break;
-                    case "part": Net.m_players.RemoveAll(info => info.m_name == a[1] && info.m_characterID != LocalPlayer.m_characterID); break;
+                    case "home": _profile.SetHomePoint(Point(a, 1)); break;
+                    case "spawn": _profile.SetCustomSpawnPoint(Point(a, 1)); break;
+                    case "death": _profile.SetDeathPoint(Point(a, 1)); break;
+                    case "join": _net.m_players.Add(new ZNet.PlayerInfo { m_name = a[1], m_characterID = NewId(), m_position = Point(a, 2), m_publicPosition = !(a.Length > 5 && a[5] == "hidden") }); break;
+                    case "part": _net.m_players.RemoveAll(info => info.m_name == a[1] && info.m_characterID != LocalPlayer.m_characterID); break;
                     case "boat": AddBoat(a[1], Point(a, 2), a.Length > 5 ? Number(a[5]) : 0f); break;
                     case "board": Board(BoatAt(a[1])); break;
                     case "disembark": LocalPlayer.transform.position = LocalShip().transform.position + LocalShip().transform.right * 5f; break;
@@ -90,16 +90,16 @@ namespace WayfarerRecall.Example
         private void BuildWorld()
         {
             var main = new GameObject("_GameMain");
-            Profile = new PlayerProfile(PlayerId);
-            main.AddComponent<Game>().m_playerProfile = Profile;
-            Net = main.AddComponent<ZNet>();
-            Net.m_worldUID = WorldUid;
+            _profile = new PlayerProfile(PlayerId);
+            main.AddComponent<Game>().m_playerProfile = _profile;
+            _net = main.AddComponent<ZNet>();
+            _net.m_worldUID = WorldUid;
             new ZDOMan();
             foreach (Type type in new[] { typeof(ZNetScene), typeof(GameCamera), typeof(Menu), typeof(Console), typeof(TextInput), typeof(StoreGui), typeof(Chat) }) { main.AddComponent(type); }
             LocalPlayer = new GameObject("Player").AddComponent<Player>();
             Player.m_localPlayer = LocalPlayer;
             LocalPlayer.m_characterID = NewId();
-            Net.m_players.Add(new ZNet.PlayerInfo { m_name = "Wayfarer", m_characterID = LocalPlayer.m_characterID, m_publicPosition = true });
+            _net.m_players.Add(new ZNet.PlayerInfo { m_name = "Wayfarer", m_characterID = LocalPlayer.m_characterID, m_publicPosition = true });
 
             GameObject gui = Ui("IngameGui", null);
             Ui("HUD", gui).AddComponent<Hud>();

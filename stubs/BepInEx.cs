@@ -21,12 +21,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -53,9 +51,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        private readonly string _sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) => _sourceName = sourceName;
 
         public void LogInfo(object data) => Log("Info", data);
 
@@ -63,7 +61,7 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Log("Error", data);
 
-        private void Log(string level, object data) => System.Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        private void Log(string level, object data) => System.Console.WriteLine($"[{level,-7}:{_sourceName}] {data}");
     }
 }
 
@@ -71,7 +69,7 @@ namespace BepInEx.Configuration
 {
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description;
             AcceptableValues = acceptableValues;

@@ -51,13 +51,13 @@ public class PlayerProfile
 
     public bool HaveCustomSpawnPoint() => m_customSpawnPoint.HasValue;
 
-    public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint ?? Vector3.zero;
+    public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint.GetValueOrDefault();
 
     public void SetCustomSpawnPoint(Vector3 point) => m_customSpawnPoint = point;
 
     public bool HaveDeathPoint() => m_deathPoint.HasValue;
 
-    public Vector3 GetDeathPoint() => m_deathPoint ?? Vector3.zero;
+    public Vector3 GetDeathPoint() => m_deathPoint.GetValueOrDefault();
 
     public void SetDeathPoint(Vector3 point) => m_deathPoint = point;
 }
@@ -143,7 +143,7 @@ public class ZNet : MonoBehaviour
     public List<PlayerInfo> GetPlayerList() => m_players;
 }
 
-public struct ZDOID : IEquatable<ZDOID>
+public struct ZDOID
 {
     public static readonly ZDOID None = new ZDOID(0L, 0U);
 
@@ -161,8 +161,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.ID == b.ID;
 
     public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
-
-    public bool Equals(ZDOID other) => this == other;
 
     public override bool Equals(object obj) => obj is ZDOID other && this == other;
 
@@ -395,8 +393,7 @@ public static class ZInput
         ["SecondaryAttack"] = KeyCode.Mouse2,
         ["BuildMenu"] = KeyCode.Mouse3,
         ["Remove"] = KeyCode.Mouse4,
-        ["Jump"] = KeyCode.Space,
-        ["Use"] = KeyCode.E
+        ["Jump"] = KeyCode.Space
     };
 
     [MethodImpl(MethodImplOptions.NoInlining)]
