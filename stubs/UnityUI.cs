@@ -33,7 +33,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple }
 
         public Sprite sprite { get; set; }
         public Sprite overrideSprite { get; set; }
@@ -53,9 +53,9 @@ namespace UnityEngine.UI
 
     public class Selectable : MonoBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { ColorTint }
 
-        public Transition transition { get; set; } = Transition.ColorTint;
+        public Transition transition { get; set; }
         public ColorBlock colors { get; set; }
         public Navigation navigation { get; set; }
         public Graphic targetGraphic { get; set; }
@@ -89,11 +89,11 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
-    public enum FontStyles { Normal, Bold, Italic }
+    public enum FontStyles { Normal }
 
-    public enum TextAlignmentOptions { Left, Center, Right }
+    public enum TextAlignmentOptions { Left }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextOverflowModes { Overflow }
 
     public enum TextWrappingModes { NoWrap, Normal }
 
