@@ -112,7 +112,7 @@ namespace WayfarerRecall
         {
             if (!File.Exists(configPath)) { return; }
             string[] lines = File.ReadAllLines(configPath);
-            var retained = new System.Collections.Generic.List<string>();
+            var retained = new List<string>();
             string section = string.Empty;
             int removed = 0;
             foreach (string line in lines)
@@ -814,7 +814,7 @@ namespace WayfarerRecall
             if (backgroundSource == null)
             {
                 backgroundSource = FindImageComponent(inventory.m_crafting != null ? inventory.m_crafting.gameObject : _nativeButtonSource.gameObject)
-                    ?? (Component)FindButtonComponent(_nativeButtonSource != null ? _nativeButtonSource.gameObject : null)?.targetGraphic;
+                    ?? FindButtonComponent(_nativeButtonSource != null ? _nativeButtonSource.gameObject : null)?.targetGraphic;
             }
             if (backgroundSource == null) { throw new InvalidOperationException("A Valheim panel image could not be found."); }
 
