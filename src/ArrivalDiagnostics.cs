@@ -9,7 +9,7 @@ namespace WayfarerRecall;
 /// Diagnostics for arrival protection. Counters last from BeginArrivalProtection to
 /// EndArrivalProtection and are only logged when enabled.
 /// </summary>
-internal static class Squirrel
+internal static class ArrivalDiagnostics
 {
     private static ManualLogSource _logger;
     private static ConfigEntry<bool> _enabled;
